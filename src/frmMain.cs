@@ -35,8 +35,8 @@ namespace PaxtonBridge
         public string username = "user";
         public string password = "password";
         public string Paxton_Server_IP = "localhost";
-        public int Paxton_Server_Port = 8025;
-        public string IP_UserCfgPath = currentDirectory + "\\ip_user.cfg";
+        public static int Paxton_Server_Port = 8025;
+        public static string IP_UserCfgPath = currentDirectory + "\\ip_user.cfg";
         private const string serviceName = "PaxtonBridgeLoaderService";
 
         private OemClient _net2Client;
@@ -60,6 +60,7 @@ namespace PaxtonBridge
         public frmMain(OemClient net2Client)
         {
             InitializeComponent();
+            updownIcon = global::PaxtonBridge.Properties.Resources.updownIcon;
             _net2Client = net2Client;
         }
 
@@ -1063,7 +1064,7 @@ namespace PaxtonBridge
             return false;
         }
 
-        private bool AuthenticateUser(string userName, string password)
+        internal bool AuthenticateUser(string userName, string password)
         {
             var gLoi2 = _net2Client.GetListOfOperators();
             if (gLoi2 == null)
@@ -1385,7 +1386,7 @@ namespace PaxtonBridge
             try
             {
                 infoList_saved.Add(rc.EncryptString(strSavedInfo));
-                File.WriteAllLines(this.IP_UserCfgPath, infoList_saved);
+                File.WriteAllLines(IP_UserCfgPath, infoList_saved);
             }
             catch (Exception ex)
             {
