@@ -1189,6 +1189,10 @@ namespace PaxtonBridge
             }
             if (!this.openTcpPort(manual))
             {
+                foreach (Tuple<TcpServer, int, int, string> current in this.list_tcpServer)
+                {
+                    current.Item1.Close();
+                }
                 return;
             }
             this.timer3.Start();
@@ -1455,8 +1459,8 @@ namespace PaxtonBridge
 
         private void RunCheckBoxWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // get result
-            bool bresult = (bool)e.Result;
+            // get result; a failed worker leaves the setting as it was
+            bool bresult = e.Error == null ? (bool)e.Result : !checkBox1.Checked;
 
             string strTextString = "Run Paxton bridge as windows service";
 
@@ -1479,7 +1483,7 @@ namespace PaxtonBridge
         private void WriteExePathForLoaderService(string path)
         {
             RegistryKey software = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-            software.CreateSubKey(serviceName);
+            software.CreateSubKey(serviceName).Close();
             string strName = "PaxtonBridge";
             RegistryKey sub = software.OpenSubKey(serviceName, true);
             sub.SetValue(strName, path);

@@ -59,14 +59,17 @@ namespace PaxtonBridge.Tests
             frmMain form = Ui.Start(Ui.Login);
             Assert.Equal("6641", Ui.Door(form, "Front door").SubItems[2].Text);
 
+            // Back door comes first in the list and opens; when Front door's port is refused it is let go again.
             TcpListener heldLater = new TcpListener(IPAddress.Any, 6641);
             heldLater.Start();
-            Ui.Door(form, "Front door").Checked = true;
+            Ui.Control<Button>(form, "btnSelectAllDoor").PerformClick();
             Assert.Equal("Start fail", Ui.Dialog(() => Ui.Control<Button>(form, "btn_StartConnect").PerformClick()).Text);
             Ui.Pump(300);
             Assert.Equal("  Start", Ui.Control<Button>(form, "btn_StartConnect").Text);
-            held.Stop();
+            Assert.Equal("Stopped", Ui.Door(form, "Back door").SubItems[3].Text);
             heldLater.Stop();
+            PressStart(form);
+            held.Stop();
             Ui.Close(form);
         }
 

@@ -41,6 +41,18 @@ namespace PaxtonBridge.Tests
             File.WriteAllLines(Ui.PortCfg, new[] { "00001001:6640:1", "00001002:6641:0" });
             frmMain form = Ui.Start(Ui.Login);
             CheckBox checkBox = Ui.Control<CheckBox>(form, "checkBox1");
+
+            // A file where Mono would keep the loader service's key: it can't be written, and the setting stays off.
+            string keyFolder = "/etc/mono/registry/LocalMachine/software/paxtonbridgeloaderservice";
+            Registry.LocalMachine.OpenSubKey("SOFTWARE", true).DeleteSubKeyTree("PaxtonBridgeLoaderService", false);
+            File.WriteAllText(keyFolder, "");
+            Ui.Raise(checkBox, "OnClick", System.EventArgs.Empty);
+            bool answered = Ui.WaitFor(() => checkBox.Enabled && Ui.Control<Button>(form, "btnClose").Enabled);
+            File.Delete(keyFolder);
+            Assert.True(answered);
+            Assert.False(checkBox.Checked);
+            Assert.True(form.Visible);
+
             Ui.Raise(checkBox, "OnClick", System.EventArgs.Empty);
             Assert.True(Ui.WaitFor(() => checkBox.Enabled));
 
