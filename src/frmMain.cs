@@ -1066,24 +1066,18 @@ namespace PaxtonBridge
 
         internal bool AuthenticateUser(string userName, string password)
         {
-            var gLoi2 = _net2Client.GetListOfOperators();
-            if (gLoi2 == null)
+            var operators = _net2Client.GetListOfOperators();
+            if (operators == null)
             {
                 return false;
             }
 
-            var rets = gLoi2.UsersDictionary();
-            foreach (int key in rets.Keys)
+            var operatorNames = operators.UsersDictionary();
+            foreach (int key in operatorNames.Keys)
             {
-                if (rets[key] == userName)
+                if (operatorNames[key] == userName)
                 {
-                    var kuauc = _net2Client.AuthenticateUser(key, password);
-                    if (kuauc == null)
-                    {
-                        return false;
-                    }
-
-                    return true;
+                    return _net2Client.AuthenticateUser(key, password) != null;
                 }
             }
 
@@ -1538,12 +1532,7 @@ namespace PaxtonBridge
         private bool IsExplorerProcessExist()
         {
             Process[] processes = Process.GetProcessesByName("explorer");
-            bool booelan = false;
-            if (processes.Length != 0)
-            {
-                booelan = true;
-            }
-            return booelan;
+            return processes.Length != 0;
         }
 
         private void btnAbout_Click(object sender, EventArgs e)
