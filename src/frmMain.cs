@@ -245,8 +245,8 @@ namespace PaxtonBridge
             this.lstDoors.TabIndex = 35;
             this.lstDoors.UseCompatibleStateImageBehavior = false;
             this.lstDoors.View = System.Windows.Forms.View.Details;
-            this.lstDoors.SubItemClicked += new ListViewEx.SubItemEventHandler(this.listViewEx1_SubItemClicked);
-            this.lstDoors.SubItemEndEditing += new ListViewEx.SubItemEndEditingEventHandler(this.listViewEx1_SubItemEndEditing);
+            this.lstDoors.SubItemClicked += new ListViewEx.SubItemEventHandler(this.lstDoors_SubItemClicked);
+            this.lstDoors.SubItemEndEditing += new ListViewEx.SubItemEndEditingEventHandler(this.lstDoors_SubItemEndEditing);
             this.lstDoors.ColumnClick += new ColumnClickEventHandler(this.lstDoors_ColumnClick);
             this.lstDoors.DrawColumnHeader += new DrawListViewColumnHeaderEventHandler(this.lstDoors_DrawColumnHeader);
             this.lstDoors.DrawSubItem += new DrawListViewSubItemEventHandler(this.lstDoors_DrawSubItem);
@@ -379,7 +379,7 @@ namespace PaxtonBridge
             // 
             // RunCheckBoxWorker
             // 
-            this.RunCheckBoxWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
+            this.RunCheckBoxWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(this.RunCheckBoxWorker_DoWork);
             this.RunCheckBoxWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.RunCheckBoxWorker_RunWorkerCompleted);
             // 
             // MinimisationWorker
@@ -418,7 +418,7 @@ namespace PaxtonBridge
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.frmMain_FormClosed);
             this.Load += new System.EventHandler(this.frmMain_Load);
             this.Shown += new System.EventHandler(this.frmMain_Shown);
-            this.SizeChanged += new System.EventHandler(this.Form1_SizeChanged);
+            this.SizeChanged += new System.EventHandler(this.frmMain_SizeChanged);
             ((System.ComponentModel.ISupportInitialize)(this.numericUpDownPort)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
             this.ResumeLayout(false);
@@ -533,7 +533,7 @@ namespace PaxtonBridge
             }
         }
 
-        private void listViewEx1_SubItemClicked(object sender, ListViewEx.SubItemEventArgs e)
+        private void lstDoors_SubItemClicked(object sender, ListViewEx.SubItemEventArgs e)
         {
             if (e.SubItem == 2)
             {
@@ -559,7 +559,7 @@ namespace PaxtonBridge
             e.DrawDefault = true;
         }
 
-        private void listViewEx1_SubItemEndEditing(object sender, ListViewEx.SubItemEndEditingEventArgs e)
+        private void lstDoors_SubItemEndEditing(object sender, ListViewEx.SubItemEndEditingEventArgs e)
         {
             if (e.SubItem == 2)
             {
@@ -1415,7 +1415,7 @@ namespace PaxtonBridge
             notifyIcon1.Visible = false;
         }
 
-        private void Form1_SizeChanged(object sender, EventArgs e)
+        private void frmMain_SizeChanged(object sender, EventArgs e)
         {
             if (this.WindowState == FormWindowState.Minimized)
             {
@@ -1431,7 +1431,7 @@ namespace PaxtonBridge
         }
 
         // worker actions
-        private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        private void RunCheckBoxWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             bool state = (bool)e.Argument;
             string strExecutePath = String.Empty;
