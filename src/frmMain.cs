@@ -563,12 +563,12 @@ namespace PaxtonBridge
         {
             if (e.SubItem == 2)
             {
-                string text = e.Item.SubItems[2].Text;
+                string oldPort = e.Item.SubItems[2].Text;
                 e.Item.SubItems[2].Text = e.DisplayText;
                 if ("" == e.Item.SubItems[2].Text || CheckIfDuplicatePort(e.Item.Index) || !this.CheckIfPortAvailable(Convert.ToInt32(e.Item.SubItems[2].Text), true))
                 {
-                    e.DisplayText = text;
-                    e.Item.SubItems[2].Text = text;
+                    e.DisplayText = oldPort;
+                    e.Item.SubItems[2].Text = oldPort;
                     return;
                 }
                 this.SavePortInfo();
@@ -704,7 +704,7 @@ namespace PaxtonBridge
             {
                 foreach (Tuple<TcpServer, int, int, string> current in list_tcpServer) {
                     if (current.Item1.IsOpen) {
-                        if (current.Item1.LastSendTime.AddMilliseconds(5000.0) < DateTime.UtcNow) {
+                        if (current.Item1.LastSendTime.AddMilliseconds(iKeepAliveInterval) < DateTime.UtcNow) {
                             string message = "**keep-alive**";
                             current.Item1.Send(message);
                         }
@@ -1000,20 +1000,17 @@ namespace PaxtonBridge
                 {
                     while (streamReader.Peek() >= 0)
                     {
-                        string[] array = streamReader.ReadLine().Split(new char[]
-                    {
-                        ':'
-                    });
-                        if (array.Length >= 2)
+                        string[] fields = streamReader.ReadLine().Split(':');
+                        if (fields.Length >= 2)
                         {
                             try
                             {
-                                if (addr == Convert.ToInt32(array[0]))
+                                if (addr == Convert.ToInt32(fields[0]))
                                 {
-                                    int num = Convert.ToInt32(array[1]);
-                                    if (num >= 1024 && num <= 65534)
+                                    int port = Convert.ToInt32(fields[1]);
+                                    if (port >= 1024 && port <= 65534)
                                     {
-                                        return num;
+                                        return port;
                                     }
                                     return -1;
                                 }
@@ -1037,17 +1034,14 @@ namespace PaxtonBridge
                 {
                     while (streamReader.Peek() >= 0)
                     {
-                        string[] array = streamReader.ReadLine().Split(new char[]
-                    {
-                        ':'
-                    });
-                        if (array.Length >= 3 && addr == Convert.ToInt32(array[0]))
+                        string[] fields = streamReader.ReadLine().Split(':');
+                        if (fields.Length >= 3 && addr == Convert.ToInt32(fields[0]))
                         {
-                            int num = Convert.ToInt32(array[1]);
-                            if (num >= 1024 && num <= 65534)
+                            int port = Convert.ToInt32(fields[1]);
+                            if (port >= 1024 && port <= 65534)
                             {
-                                int num2 = Convert.ToInt32(array[2]);
-                                if (num2 == 1)
+                                int selected = Convert.ToInt32(fields[2]);
+                                if (selected == 1)
                                 {
                                     return true;
                                 }
@@ -1142,10 +1136,10 @@ namespace PaxtonBridge
 
         private void Start(bool manual)
         {
-            string text = "manual";
+            string mode = "manual";
             if (!manual)
             {
-                text = "auto";
+                mode = "auto";
             }
             btn_StartConnectEnabled = true;
             lstDoorsEnabled = true;
@@ -1192,14 +1186,13 @@ namespace PaxtonBridge
             this.timer3.Start();
             foreach (Tuple<TcpServer, int, int, string> current in this.list_tcpServer)
             {
-                bool flag = this._net2Client.MonitorAcu(current.Item3);
-                if (!flag)
+                if (!this._net2Client.MonitorAcu(current.Item3))
                 {
                     Logger.log("MonitorAcu Fail. Can't monitor door : " + current.Item3);
                 }
             }
             this.SavePortInfo();
-            Logger.log("Bridge start : " + this.label_bridge_IP.Text + " " + text + "\n");
+            Logger.log("Bridge start : " + this.label_bridge_IP.Text + " " + mode + "\n");
             this._net2Client.Net2AccessEvent += new OemClient.Net2AcuEventHandler(this.MonitorPaxtonServerAcuStatus);
             StartButton = sButtonStop;
             lstDoorsEnabled = false;
@@ -1210,21 +1203,20 @@ namespace PaxtonBridge
 
         private void Stop(bool manual)
         {
-            string text = "manual";
+            string mode = "manual";
             if (!manual)
             {
-                text = "auto";
+                mode = "auto";
             }
             string message = "-start-\n" +
                              "Bridge stop : " + this.label_bridge_IP.Text + "\n" +
                              "-end-\n";
             this.sendMessageToTCPClient(message);
-            Logger.log("Bridge stop : " + this.label_bridge_IP.Text + " " + text + "\n");
+            Logger.log("Bridge stop : " + this.label_bridge_IP.Text + " " + mode + "\n");
             this.timer3.Stop();
             foreach (Tuple<TcpServer, int, int, string> current in this.list_tcpServer)
             {
-                bool flag = this._net2Client.StopMonitoringAcu(current.Item3);
-                if (!flag)
+                if (!this._net2Client.StopMonitoringAcu(current.Item3))
                 {
                     Logger.log("can't stop monitoring door " + current.Item3);
                 }
@@ -1257,8 +1249,7 @@ namespace PaxtonBridge
                 if (loadFromConfig)
                 {
                     int addr = Convert.ToInt32(current.SubItems[1].Text);
-                    bool flag = this.LoadPreCheckedDoor(addr);
-                    if (flag)
+                    if (this.LoadPreCheckedDoor(addr))
                     {
                         current.Checked = true;
                     }
@@ -1346,12 +1337,12 @@ namespace PaxtonBridge
             List<string> list = new List<string>();
             foreach (ListViewItem current in this.lstDoors.Items)
             {
-                string text = "0";
+                string selected = "0";
                 if (current.Checked)
                 {
-                    text = "1";
+                    selected = "1";
                 }
-                list.Add(current.SubItems[1].Text + ":" + current.SubItems[2].Text + ":" + text);
+                list.Add(current.SubItems[1].Text + ":" + current.SubItems[2].Text + ":" + selected);
             }
             File.WriteAllLines(this.PortCfgPath, list);
         }
